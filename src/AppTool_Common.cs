@@ -1,12 +1,3 @@
-using IWshRuntimeLibrary;
-using QuarkQlip.Common;
-using QuarkQlip.GlobalObject;
-using QuarkQlip.Module;
-using QuarkQlip.Script;
-using QuarkQlip.Settings;
-using QuarkQlip.Statement;
-using QuarkQlip.TextArea;
-using QuarkQlip.TextMorph.ScriptMorph;
 using System;
 using System.Drawing;
 using System.Dynamic;
@@ -23,11 +14,9 @@ using System.Text.RegularExpressions;
 using System.Text.Unicode;
 using System.Windows.Forms;
 using Encoding = System.Text.Encoding;
-using FileName = QuarkQlip.TextMorph.ScriptMorph.FileName;
 using MessageBox = System.Windows.MessageBox;
 using Microsoft.Win32;
 using static QuarkQlip.AppTool;
-using System.Speech.Recognition;
 using System.Text.Json;
 using System.Linq.Expressions;
 

@@ -1,4 +1,3 @@
-using IWshRuntimeLibrary;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -261,6 +260,25 @@ namespace QuarkQlip
 
             private static bool EqualsI(string a, string b)
                 => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+
+            // 末尾に区切り文字が無ければ付ける
+            private static string EnsureTrailingSeparator(string path)
+                => path.EndsWith(Path.DirectorySeparatorChar.ToString()) || path.EndsWith(Path.AltDirectorySeparatorChar.ToString())
+                    ? path : path + Path.DirectorySeparatorChar;
+
+            // 相対パスのフォルダ部分（ファイル名は除く）に name と同じ名前があるか（大文字小文字無視）
+            private static bool ContainsDirSegment(string relativePath, string name)
+            {
+                var segments = relativePath.Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
+                return segments.Take(segments.Length - 1).Any(s => EqualsI(s, name));
+            }
+
+            // 拡張子から MIME を取得（取得できなければ null）
+            private static string GetMimeFromFile(string path)
+            {
+                try { return System.Web.MimeMapping.GetMimeMapping(path); }
+                catch { return null; }
+            }
 
             // Private static methods/functions
             private static bool HasUtf8Bom(byte[] b, int n) =>
