@@ -26,7 +26,7 @@ namespace QuarkQlip
         }
 
 
-        private SystemData sys = GlobalObject.Instance.SystemData;
+        private SystemData sys = GlobalObject_002.Instance.SystemData;
 
         public int keep_FormMode = 99;
         int keepFormMode = 99;

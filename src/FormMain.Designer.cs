@@ -15,16 +15,53 @@ namespace QuarkQlip
 
         private void InitializeComponent()
         {
+            this.btnSpeakSetting = new System.Windows.Forms.Button();
+            this.btnEnabledSpeak = new System.Windows.Forms.Button();
+            this.chkAllFormDisabledSpeak = new System.Windows.Forms.CheckBox();
             this.btnBackup = new System.Windows.Forms.Button();
             this.SuspendLayout();
+            // 
+            // btnSpeakSetting
+            // 
+            this.btnSpeakSetting.Font = new System.Drawing.Font("メイリオ", 14.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(128)));
+            this.btnSpeakSetting.Location = new System.Drawing.Point(20, 20);
+            this.btnSpeakSetting.Name = "btnSpeakSetting";
+            this.btnSpeakSetting.Size = new System.Drawing.Size(360, 50);
+            this.btnSpeakSetting.TabIndex = 0;
+            this.btnSpeakSetting.Text = "音声機能：設定";
+            this.btnSpeakSetting.UseVisualStyleBackColor = true;
+            this.btnSpeakSetting.Click += new System.EventHandler(this.btnSpeakSetting_Click);
+            // 
+            // btnEnabledSpeak
+            // 
+            this.btnEnabledSpeak.Font = new System.Drawing.Font("メイリオ", 14.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(128)));
+            this.btnEnabledSpeak.Location = new System.Drawing.Point(20, 80);
+            this.btnEnabledSpeak.Name = "btnEnabledSpeak";
+            this.btnEnabledSpeak.Size = new System.Drawing.Size(360, 50);
+            this.btnEnabledSpeak.TabIndex = 1;
+            this.btnEnabledSpeak.Text = "音声ガイド";
+            this.btnEnabledSpeak.UseVisualStyleBackColor = true;
+            this.btnEnabledSpeak.Click += new System.EventHandler(this.btnEnabledSpeak_Click);
+            // 
+            // chkAllFormDisabledSpeak
+            // 
+            this.chkAllFormDisabledSpeak.AutoSize = true;
+            this.chkAllFormDisabledSpeak.Font = new System.Drawing.Font("メイリオ", 12F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(128)));
+            this.chkAllFormDisabledSpeak.Location = new System.Drawing.Point(24, 140);
+            this.chkAllFormDisabledSpeak.Name = "chkAllFormDisabledSpeak";
+            this.chkAllFormDisabledSpeak.Size = new System.Drawing.Size(300, 28);
+            this.chkAllFormDisabledSpeak.TabIndex = 2;
+            this.chkAllFormDisabledSpeak.Text = "すべての音声ガイドを無効化する";
+            this.chkAllFormDisabledSpeak.UseVisualStyleBackColor = true;
+            this.chkAllFormDisabledSpeak.CheckedChanged += new System.EventHandler(this.chkAllFormDisabledSpeak_CheckedChanged);
             // 
             // btnBackup
             // 
             this.btnBackup.Font = new System.Drawing.Font("メイリオ", 14.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(128)));
-            this.btnBackup.Location = new System.Drawing.Point(20, 20);
+            this.btnBackup.Location = new System.Drawing.Point(20, 180);
             this.btnBackup.Name = "btnBackup";
             this.btnBackup.Size = new System.Drawing.Size(360, 50);
-            this.btnBackup.TabIndex = 0;
+            this.btnBackup.TabIndex = 3;
             this.btnBackup.Text = "バックアップ";
             this.btnBackup.UseVisualStyleBackColor = true;
             this.btnBackup.Click += new System.EventHandler(this.btnBackup_Click);
@@ -33,7 +70,10 @@ namespace QuarkQlip
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 12F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
-            this.ClientSize = new System.Drawing.Size(400, 90);
+            this.ClientSize = new System.Drawing.Size(400, 250);
+            this.Controls.Add(this.btnSpeakSetting);
+            this.Controls.Add(this.btnEnabledSpeak);
+            this.Controls.Add(this.chkAllFormDisabledSpeak);
             this.Controls.Add(this.btnBackup);
             this.Name = "FormMain";
             this.Text = "QuarkQlip";
@@ -43,6 +83,9 @@ namespace QuarkQlip
 
         }
 
+        private System.Windows.Forms.Button btnSpeakSetting;
+        private System.Windows.Forms.Button btnEnabledSpeak;
+        private System.Windows.Forms.CheckBox chkAllFormDisabledSpeak;
         private System.Windows.Forms.Button btnBackup;
     }
 }

@@ -223,7 +223,7 @@ namespace QuarkQlip
         /// <param name="message"></param>
         /// <param name="alwaysSpeakFlag"></param>
         /// <returns></returns>
-        public async Task<bool> SpeakMessageAsync(string message, bool alwaysSpeakFlag, Form owner = null)
+        public async Task<bool> SpeakMessageAsync(string message, bool alwaysSpeakFlag = false, Form owner = null)
         {
             if (owner != null) _speakOwner = owner;
             if (GlobalObject_002.Instance.SerializeVar.chkAllFormDisabledSpeak == true)
