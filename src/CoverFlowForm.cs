@@ -710,7 +710,7 @@ namespace QuarkQlip
         private void BeginIfNeeded()
         {
             if (_composer.IsActive) return;
-            var mode = _shiftDown ? ComposeMode.ClickOrder : ComposeMode.ClickOrder;
+            var mode = _shiftDown ? ComposeMode.ClickOrder : ComposeMode.OldToNew;
             _composer.Begin(mode);
             ClearComposeVisuals();
             ShowComposePill(true, mode);

@@ -15,19 +15,50 @@ namespace QuarkQlip
 
         private void InitializeComponent()
         {
+            this.components = new System.ComponentModel.Container();
+            this.btnClipboardHistory = new System.Windows.Forms.Button();
+            this.btnCoverFlowForm = new System.Windows.Forms.Button();
+            this.clipboardTimer = new System.Windows.Forms.Timer(this.components);
             this.btnSpeakSetting = new System.Windows.Forms.Button();
             this.btnEnabledSpeak = new System.Windows.Forms.Button();
             this.chkAllFormDisabledSpeak = new System.Windows.Forms.CheckBox();
             this.btnBackup = new System.Windows.Forms.Button();
             this.SuspendLayout();
             // 
+            // btnClipboardHistory
+            // 
+            this.btnClipboardHistory.Font = new System.Drawing.Font("メイリオ", 14.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(128)));
+            this.btnClipboardHistory.Location = new System.Drawing.Point(20, 20);
+            this.btnClipboardHistory.Name = "btnClipboardHistory";
+            this.btnClipboardHistory.Size = new System.Drawing.Size(360, 50);
+            this.btnClipboardHistory.TabIndex = 0;
+            this.btnClipboardHistory.Text = "クリップボード履歴📋";
+            this.btnClipboardHistory.UseVisualStyleBackColor = true;
+            this.btnClipboardHistory.Click += new System.EventHandler(this.btnClipboardHistory_Click);
+            // 
+            // btnCoverFlowForm
+            // 
+            this.btnCoverFlowForm.Font = new System.Drawing.Font("メイリオ", 14.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(128)));
+            this.btnCoverFlowForm.Location = new System.Drawing.Point(20, 80);
+            this.btnCoverFlowForm.Name = "btnCoverFlowForm";
+            this.btnCoverFlowForm.Size = new System.Drawing.Size(360, 50);
+            this.btnCoverFlowForm.TabIndex = 1;
+            this.btnCoverFlowForm.Text = "履歴カバーフロー📚";
+            this.btnCoverFlowForm.UseVisualStyleBackColor = true;
+            this.btnCoverFlowForm.Click += new System.EventHandler(this.btnCoverFlowForm_Click);
+            // 
+            // clipboardTimer
+            // 
+            this.clipboardTimer.Interval = 100;
+            this.clipboardTimer.Tick += new System.EventHandler(this.clipboardTimer_Tick);
+            // 
             // btnSpeakSetting
             // 
             this.btnSpeakSetting.Font = new System.Drawing.Font("メイリオ", 14.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(128)));
-            this.btnSpeakSetting.Location = new System.Drawing.Point(20, 20);
+            this.btnSpeakSetting.Location = new System.Drawing.Point(20, 140);
             this.btnSpeakSetting.Name = "btnSpeakSetting";
             this.btnSpeakSetting.Size = new System.Drawing.Size(360, 50);
-            this.btnSpeakSetting.TabIndex = 0;
+            this.btnSpeakSetting.TabIndex = 2;
             this.btnSpeakSetting.Text = "音声機能：設定";
             this.btnSpeakSetting.UseVisualStyleBackColor = true;
             this.btnSpeakSetting.Click += new System.EventHandler(this.btnSpeakSetting_Click);
@@ -35,10 +66,10 @@ namespace QuarkQlip
             // btnEnabledSpeak
             // 
             this.btnEnabledSpeak.Font = new System.Drawing.Font("メイリオ", 14.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(128)));
-            this.btnEnabledSpeak.Location = new System.Drawing.Point(20, 80);
+            this.btnEnabledSpeak.Location = new System.Drawing.Point(20, 200);
             this.btnEnabledSpeak.Name = "btnEnabledSpeak";
             this.btnEnabledSpeak.Size = new System.Drawing.Size(360, 50);
-            this.btnEnabledSpeak.TabIndex = 1;
+            this.btnEnabledSpeak.TabIndex = 3;
             this.btnEnabledSpeak.Text = "音声ガイド";
             this.btnEnabledSpeak.UseVisualStyleBackColor = true;
             this.btnEnabledSpeak.Click += new System.EventHandler(this.btnEnabledSpeak_Click);
@@ -47,10 +78,10 @@ namespace QuarkQlip
             // 
             this.chkAllFormDisabledSpeak.AutoSize = true;
             this.chkAllFormDisabledSpeak.Font = new System.Drawing.Font("メイリオ", 12F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(128)));
-            this.chkAllFormDisabledSpeak.Location = new System.Drawing.Point(24, 140);
+            this.chkAllFormDisabledSpeak.Location = new System.Drawing.Point(24, 260);
             this.chkAllFormDisabledSpeak.Name = "chkAllFormDisabledSpeak";
             this.chkAllFormDisabledSpeak.Size = new System.Drawing.Size(300, 28);
-            this.chkAllFormDisabledSpeak.TabIndex = 2;
+            this.chkAllFormDisabledSpeak.TabIndex = 4;
             this.chkAllFormDisabledSpeak.Text = "すべての音声ガイドを無効化する";
             this.chkAllFormDisabledSpeak.UseVisualStyleBackColor = true;
             this.chkAllFormDisabledSpeak.CheckedChanged += new System.EventHandler(this.chkAllFormDisabledSpeak_CheckedChanged);
@@ -58,10 +89,10 @@ namespace QuarkQlip
             // btnBackup
             // 
             this.btnBackup.Font = new System.Drawing.Font("メイリオ", 14.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(128)));
-            this.btnBackup.Location = new System.Drawing.Point(20, 180);
+            this.btnBackup.Location = new System.Drawing.Point(20, 300);
             this.btnBackup.Name = "btnBackup";
             this.btnBackup.Size = new System.Drawing.Size(360, 50);
-            this.btnBackup.TabIndex = 3;
+            this.btnBackup.TabIndex = 5;
             this.btnBackup.Text = "バックアップ";
             this.btnBackup.UseVisualStyleBackColor = true;
             this.btnBackup.Click += new System.EventHandler(this.btnBackup_Click);
@@ -70,7 +101,9 @@ namespace QuarkQlip
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 12F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
-            this.ClientSize = new System.Drawing.Size(400, 250);
+            this.ClientSize = new System.Drawing.Size(400, 370);
+            this.Controls.Add(this.btnClipboardHistory);
+            this.Controls.Add(this.btnCoverFlowForm);
             this.Controls.Add(this.btnSpeakSetting);
             this.Controls.Add(this.btnEnabledSpeak);
             this.Controls.Add(this.chkAllFormDisabledSpeak);
@@ -83,6 +116,9 @@ namespace QuarkQlip
 
         }
 
+        private System.Windows.Forms.Button btnClipboardHistory;
+        private System.Windows.Forms.Button btnCoverFlowForm;
+        private System.Windows.Forms.Timer clipboardTimer;
         private System.Windows.Forms.Button btnSpeakSetting;
         private System.Windows.Forms.Button btnEnabledSpeak;
         private System.Windows.Forms.CheckBox chkAllFormDisabledSpeak;

@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Windows.Forms;
 
 namespace QuarkQlip
@@ -26,6 +27,19 @@ namespace QuarkQlip
             }
         }
 
+        // カバーフローからのコピー中は履歴に記録しない
+        public bool By_CopySelectedCardToClipboard_Flag = false;
+        public bool FormUndoPanel_DialogResult_Undo = false;
+
+        // カバーフローで最後に選択したカードのキー（次回表示時に選択を復元）
+        public string LastSelectedCoverFlowKey { get; set; }
+
+        // クリップボード監視：最後に見た内容
+        private bool _clipboardWatchStarted = false;
+        private string _lastClipboardText;
+        private ulong? _lastClipboardImageHash;
+        private string _lastClipboardError;
+
         public FormMain()
         {
             InitializeComponent();
@@ -42,11 +56,148 @@ namespace QuarkQlip
                 GlobalObject_002.SysFileName = GlobalObject_002.DataPath + @"\QuarkQlip-MainData.xml";
                 GlobalObject_002.Instance.Read_002(GlobalObject_002.SysFileName);
                 chkAllFormDisabledSpeak.Checked = GlobalObject_002.Instance.SerializeVar.chkAllFormDisabledSpeak;
+
+                // クリップボードの監視を開始
+                clipboardTimer.Start();
             }
             catch (Exception ex)
             {
                 AppTool.Log("【エラー発生個所】FormMain_Load - " + ex.Message);
             }
+        }
+
+        /// <summary>
+        /// クリップボード監視：新しいテキスト・画像を履歴ファイルに保存し、表示中のカバーフローとビューアへ渡す
+        /// </summary>
+        private void clipboardTimer_Tick(object sender, EventArgs e)
+        {
+            try
+            {
+                string text = null;
+                Image image = null;
+                ulong? imageHash = null;
+                if (Clipboard.ContainsText())
+                {
+                    text = Clipboard.GetText();
+                }
+                else if (Clipboard.ContainsImage())
+                {
+                    image = Clipboard.GetImage();
+                    if (image != null)
+                    {
+                        using (var bmp = new Bitmap(image))
+                        {
+                            imageHash = ImageFingerprint.ComputeAverageHash(bmp);
+                        }
+                    }
+                }
+
+                bool changed = (text != null && text != _lastClipboardText)
+                            || (imageHash != null && imageHash != _lastClipboardImageHash);
+                _lastClipboardText = text;
+                _lastClipboardImageHash = imageHash;
+
+                // 起動時の内容と、カバーフロー自身のコピーは記録しない
+                if (changed && _clipboardWatchStarted && !By_CopySelectedCardToClipboard_Flag)
+                {
+                    CoverFlowForm coverFlowForm = FormClipboardHistoryViewer.Instance._coverFlowForm;
+                    if (text != null && text.Length > 0)
+                    {
+                        string path = ClipboardHistoryManager.SaveTextEntry(text);
+                        if (coverFlowForm != null && !coverFlowForm.IsDisposed) coverFlowForm.AddNewTextEntry((null, text, "テキスト", path));
+                    }
+                    else if (image != null)
+                    {
+                        string path = ClipboardHistoryManager.SaveImageEntry(image);
+                        if (coverFlowForm != null && !coverFlowForm.IsDisposed) coverFlowForm.AddNewImageEntry((new Bitmap(image), "", "画像", path));
+                    }
+                    if (FormClipboardHistoryViewer.Instance.Visible) FormClipboardHistoryViewer.Instance.Text_and_Image_Update();
+                }
+                _clipboardWatchStarted = true;
+                _lastClipboardError = null;
+                image?.Dispose();
+            }
+            catch (Exception ex)
+            {
+                // 読めない内容が残っている間は同じエラーを繰り返し記録しない
+                if (ex.Message != _lastClipboardError) AppTool.Log("【エラー発生個所】clipboardTimer_Tick - " + ex.Message);
+                _lastClipboardError = ex.Message;
+            }
+        }
+
+        /// <summary>
+        /// [クリップボード履歴] ボタン
+        /// </summary>
+        private void btnClipboardHistory_Click(object sender, EventArgs e)
+        {
+            ShowClipboardHistoryViewer();
+        }
+
+        /// <summary>
+        /// [履歴カバーフロー] ボタン
+        /// </summary>
+        private void btnCoverFlowForm_Click(object sender, EventArgs e)
+        {
+            ShowCoverFlowForm();
+        }
+
+        /// <summary>
+        /// [メソッド] クリップボード履歴ビューアを表示
+        /// </summary>
+        public void ShowClipboardHistoryViewer()
+        {
+            try
+            {
+                FormClipboardHistoryViewer viewer = FormClipboardHistoryViewer.Instance;
+                viewer.Show();
+                viewer.Text_and_Image_Update();
+                viewer.Activate();
+            }
+            catch (Exception ex)
+            {
+                Console.Beep();
+                AppTool.Log("【エラー発生個所】ShowClipboardHistoryViewer - " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// [メソッド] 履歴カバーフローを表示（表示済みなら最新の履歴に更新）して、前回の選択を復元
+        /// </summary>
+        public void ShowCoverFlowForm()
+        {
+            try
+            {
+                FormClipboardHistoryViewer viewer = FormClipboardHistoryViewer.Instance;
+                var entries = viewer.LoadClipboardHistoryEntries();
+                CoverFlowForm coverFlowForm = viewer._coverFlowForm;
+                if (coverFlowForm == null || coverFlowForm.IsDisposed)
+                {
+                    coverFlowForm = new CoverFlowForm(entries);
+                    CoverFlowForm.Instance = coverFlowForm;
+                    viewer._coverFlowForm = coverFlowForm;
+                }
+                else
+                {
+                    coverFlowForm.UpdateEntries(entries);
+                }
+                coverFlowForm.Show();
+                coverFlowForm.RequestRestoreSelectionByKey(LastSelectedCoverFlowKey, true);
+                coverFlowForm.Activate();
+            }
+            catch (Exception ex)
+            {
+                Console.Beep();
+                AppTool.Log("【エラー発生個所】ShowCoverFlowForm - " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// [メソッド] 履歴カバーフローを隠す
+        /// </summary>
+        public void HideCoverFlowForm()
+        {
+            CoverFlowForm coverFlowForm = FormClipboardHistoryViewer.Instance._coverFlowForm;
+            if (coverFlowForm != null && !coverFlowForm.IsDisposed) coverFlowForm.Hide();
         }
 
         /// <summary>
