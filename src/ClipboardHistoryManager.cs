@@ -30,7 +30,10 @@ namespace QuarkQlip
         public static string SaveImageEntry(Image image)
         {
             string path = NewEntryPath(".png");
-            image.Save(path, ImageFormat.Png);
+            using (var fs = new FileStream(path, FileMode.Create, FileAccess.Write))
+            {
+                image.Save(fs, ImageFormat.Png);
+            }
             return path;
         }
 

@@ -1,7 +1,9 @@
 using System;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -13,6 +15,7 @@ namespace QuarkQlip.Tests
         {
             TestUtil.ResetData();
             FormMain.Instance.Show();
+            Clipboard.Clear();
         }
 
         public void Dispose()
@@ -28,20 +31,180 @@ namespace QuarkQlip.Tests
                 ? Directory.GetFiles(ClipboardHistoryManager.HistoryFolder).OrderBy(f => f).ToArray()
                 : new string[0];
 
-        [Fact]
-        public void CoverFlow_OpensWithOneCardPerEntry()
+        private static void Tick() => TestUtil.Invoke(FormMain.Instance, "clipboardTimer_Tick", null, EventArgs.Empty);
+
+        private static string SaveText(string text)
         {
-            ClipboardHistoryManager.SaveTextEntry("alpha");
-            System.Threading.Thread.Sleep(5);
-            ClipboardHistoryManager.SaveTextEntry("beta");
+            Thread.Sleep(5);   // ファイル名はミリ秒単位の日時
+            return ClipboardHistoryManager.SaveTextEntry(text);
+        }
+
+        private static Bitmap Picture(Color color, int width = 40, int height = 30)
+        {
+            var bmp = new Bitmap(width, height);
+            using (var g = Graphics.FromImage(bmp)) g.Clear(color);
+            return bmp;
+        }
+
+        private static CoverFlowForm OpenCoverFlow()
+        {
+            FormMain.Instance.ShowCoverFlowForm();
+            return FormClipboardHistoryViewer.Instance._coverFlowForm;
+        }
+
+        private static CoverFlowCard[] Cards(CoverFlowForm cf)
+            => TestUtil.Private<FlowLayoutPanel>(cf, "_flowPanel").Controls.OfType<CoverFlowCard>().ToArray();
+
+        [Fact]
+        public void Recorder_SavesNewTextAndImagesButNotTheStartContentOrTheCoverFlowsOwnCopies()
+        {
+            Clipboard.SetText("before start");
+            Tick();
+            Assert.Empty(HistoryFiles());
+
+            Clipboard.SetText("copied text");
+            Tick();
+            Tick();
+            var files = HistoryFiles();
+            Assert.Single(files);
+            Assert.Equal("copied text", File.ReadAllText(files[0]));
+            Assert.Matches(@"^\d{4}\.\d{2}\.\d{2} \d{2}-\d{2}-\d{2}-\d{3}\.txt$", Path.GetFileName(files[0]));
+
+            FormMain.Instance.By_CopySelectedCardToClipboard_Flag = true;
+            Clipboard.SetText("from a card");
+            Tick();
+            Assert.Single(HistoryFiles());
+        }
+
+        [Fact]
+        public void Viewer_LoadsTextAndImageEntriesNewestFirst()
+        {
+            string text = SaveText("older");
+            Thread.Sleep(5);
+            string image;
+            using (var bmp = Picture(Color.Blue)) image = ClipboardHistoryManager.SaveImageEntry(bmp);
+
+            var entries = FormClipboardHistoryViewer.Instance.LoadClipboardHistoryEntries();
+
+            Assert.Equal(new[] { image, text }.Select(Path.GetFileName), entries.Select(e => Path.GetFileName(e.filePath)));
+            Assert.Equal(new[] { "画像", "テキスト" }, entries.Select(e => e.title));
+            Assert.Equal(new Size(40, 30), entries[0].image.Size);
+            Assert.Equal("older", entries[1].text);
+        }
+
+        [Fact]
+        public void CoverFlow_CopiesTheSelectedCardWithoutANewHistoryFile()
+        {
+            SaveText("alpha");
+            SaveText("beta");
+            var cf = OpenCoverFlow();
+            var cards = Cards(cf);
+            Assert.Equal(new[] { "beta", "alpha" }, cards.Select(c => c.TextOverlayLabel.Text));
+            Tick();
+
+            TestUtil.Invoke(cf, "SelectCard_NoMove", cards[1]);
+            TestUtil.Invoke(cf, "CopySelectedCardToClipboard");
+            Tick();
+
+            Assert.Equal("alpha", Clipboard.GetText());
+            Assert.Equal(2, HistoryFiles().Length);
+        }
+
+        [Fact]
+        public void CoverFlow_ShiftComposesInClickOrderAndCtrlInTimeOrder()
+        {
+            SaveText("old");
+            SaveText("new");
+            var cf = OpenCoverFlow();
+            var cards = Cards(cf);
+
+            TestUtil.Invoke(cf, "CoverFlowForm_KeyDown", cf, new KeyEventArgs(Keys.ShiftKey));
+            Assert.Equal("Compose: Click-order (Shift)", TestUtil.Private<Label>(cf, "_composePill").Text);
+            cf.OnCardClickedForCompose(cards[0]);
+            cf.OnCardClickedForCompose(cards[1]);
+            TestUtil.Invoke(cf, "CoverFlowForm_KeyUp", cf, new KeyEventArgs(Keys.ShiftKey));
+            Assert.Equal("new" + Environment.NewLine + Environment.NewLine + "old", Clipboard.GetText().Replace("\r\n", Environment.NewLine));
+
+            TestUtil.Invoke(cf, "CoverFlowForm_KeyDown", cf, new KeyEventArgs(Keys.ControlKey));
+            Assert.Equal("Compose: Chrono (Ctrl)", TestUtil.Private<Label>(cf, "_composePill").Text);
+            cf.OnCardClickedForCompose(cards[0]);
+            cf.OnCardClickedForCompose(cards[1]);
+            TestUtil.Invoke(cf, "CoverFlowForm_KeyUp", cf, new KeyEventArgs(Keys.ControlKey));
+            Assert.StartsWith("old", Clipboard.GetText());
+        }
+
+        [Fact]
+        public void Compose_EscCancelsAndImagesMergeVerticallyAtTheWidestWidth()
+        {
+            SaveText("one");
+            SaveText("two");
+            var cf = OpenCoverFlow();
+            Clipboard.SetText("unchanged");
+            TestUtil.Invoke(cf, "CoverFlowForm_KeyDown", cf, new KeyEventArgs(Keys.ShiftKey));
+            cf.OnCardClickedForCompose(Cards(cf)[0]);
+            TestUtil.Invoke(cf, "CoverFlowForm_KeyDown", cf, new KeyEventArgs(Keys.Escape));
+            TestUtil.Invoke(cf, "CoverFlowForm_KeyUp", cf, new KeyEventArgs(Keys.ShiftKey));
+            Assert.Equal("unchanged", Clipboard.GetText());
+
+            // mono のクリップボードは画像を受け渡せないため、縦結合そのものを確かめる
+            var merge = typeof(SelectionComposer).GetMethod("MergeImagesVertically", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            using (var top = Picture(Color.Red, 40, 30))
+            using (var bottom = Picture(Color.Green, 20, 10))
+            using (var merged = (Bitmap)merge.Invoke(null, new object[] { new System.Collections.Generic.List<Image> { top, bottom } }))
+            {
+                Assert.Equal(new Size(40, 40), merged.Size);
+                Assert.Equal(Color.Red.ToArgb(), merged.GetPixel(5, 5).ToArgb());
+                Assert.Equal(Color.Green.ToArgb(), merged.GetPixel(5, 35).ToArgb());
+            }
+        }
+
+        [Fact]
+        public void CoverFlow_DeleteRemovesTheCardAndItsFile()
+        {
+            string keep = SaveText("keep");
+            string gone = SaveText("gone");
+            var cf = OpenCoverFlow();
+            var card = Cards(cf).Single(c => c.TextOverlayLabel.Text == "gone");
+
+            TestUtil.Invoke(card, "BtnDelete_Click", null, EventArgs.Empty);
+
+            Assert.False(File.Exists(gone));
+            Assert.Equal(new[] { "keep" }, Cards(cf).Select(c => c.TextOverlayLabel.Text));
+        }
+
+        [Fact]
+        public void Recorder_AddsANewCardAndDropsTheOlderDuplicateWhileTheCoverFlowIsOpen()
+        {
+            string old = SaveText("same");
+            SaveText("other");
+            var cf = OpenCoverFlow();
+            Tick();
+
+            Clipboard.SetText("same");
+            Tick();
+
+            var cards = Cards(cf);
+            Assert.Equal(new[] { "same", "other" }, cards.Select(c => c.TextOverlayLabel.Text));
+            Assert.NotEqual(old, cards[0].FilePath);
+            Assert.False(File.Exists(old));
+            Assert.Equal(2, HistoryFiles().Length);
+        }
+
+        [Fact]
+        public void CoverFlow_ReopeningRestoresTheLastSelectedCard()
+        {
+            SaveText("first");
+            SaveText("second");
+            var cf = OpenCoverFlow();
+            var second = Cards(cf).Single(c => c.TextOverlayLabel.Text == "first");
+            TestUtil.Invoke(cf, "SelectCard_NoMove", second);
+            second.IsSelected = true;
+            cf.Hide();
 
             FormMain.Instance.ShowCoverFlowForm();
 
-            var cf = FormClipboardHistoryViewer.Instance._coverFlowForm;
-            Assert.Same(CoverFlowForm.Instance, cf);
-            Assert.True(cf.Visible);
-            var cards = TestUtil.Private<FlowLayoutPanel>(cf, "_flowPanel").Controls.OfType<CoverFlowCard>().ToList();
-            Assert.Equal(2, cards.Count);
+            Assert.Equal(second.PersistKey, FormMain.Instance.LastSelectedCoverFlowKey);
+            Assert.Equal("first", Cards(cf).Single(c => c.IsSelected).TextOverlayLabel.Text);
         }
     }
 }
