@@ -27,7 +27,7 @@ namespace QuarkQlip
             // 
             // btnClipboardHistory
             // 
-            this.btnClipboardHistory.Font = new System.Drawing.Font("メイリオ", 14.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(128)));
+            this.btnClipboardHistory.Font = new System.Drawing.Font("メイリオ", 11.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(128)));
             this.btnClipboardHistory.Location = new System.Drawing.Point(20, 20);
             this.btnClipboardHistory.Name = "btnClipboardHistory";
             this.btnClipboardHistory.Size = new System.Drawing.Size(360, 50);
@@ -38,7 +38,7 @@ namespace QuarkQlip
             // 
             // btnCoverFlowForm
             // 
-            this.btnCoverFlowForm.Font = new System.Drawing.Font("メイリオ", 14.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(128)));
+            this.btnCoverFlowForm.Font = new System.Drawing.Font("メイリオ", 11.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(128)));
             this.btnCoverFlowForm.Location = new System.Drawing.Point(20, 80);
             this.btnCoverFlowForm.Name = "btnCoverFlowForm";
             this.btnCoverFlowForm.Size = new System.Drawing.Size(360, 50);
@@ -110,7 +110,9 @@ namespace QuarkQlip
             this.Controls.Add(this.btnBackup);
             this.Name = "FormMain";
             this.Text = "QuarkQlip";
+            this.KeyPreview = true;
             this.Load += new System.EventHandler(this.FormMain_Load);
+            this.KeyDown += new System.Windows.Forms.KeyEventHandler(this.FormMain_KeyDown);
             this.ResumeLayout(false);
             this.PerformLayout();
 

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
+using QuarkQlip.Shortcuts;
 
 namespace QuarkQlip
 {
@@ -40,10 +41,66 @@ namespace QuarkQlip
         private ulong? _lastClipboardImageHash;
         private string _lastClipboardError;
 
+        // グローバルホットキー
+        private ShortcutGlobalHotkeyManager _hotkeyManager;
+
         public FormMain()
         {
             InitializeComponent();
             Icon = QuarkQlip.Properties.Resources.QuarkQlipIcon_002;
+
+            // ボタンのショートカット表示、グローバルホットキー、ランチャ上のキー入力（Ctrl+Q+Q など）
+            ShortcutUi.Attach(this);
+            _hotkeyManager = new ShortcutGlobalHotkeyManager(this);
+        }
+
+        protected override void WndProc(ref Message m)
+        {
+            // WM_HOTKEY はホットキー管理へ渡す
+            if (_hotkeyManager != null && _hotkeyManager.HandleWndProc(ref m)) return;
+            base.WndProc(ref m);
+        }
+
+        private void FormMain_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (ShortcutSequentialHotkeyMatcher.ProcessKey(e.KeyCode, e.Control, e.Shift, InvokeShortcutAction))
+            {
+                e.Handled = true;
+            }
+        }
+
+        /// <summary>
+        /// [メソッド] ショートカットの動作キーに対応する画面を開く
+        /// この版に無い機能は「使用できません」と知らせる
+        /// </summary>
+        public bool InvokeShortcutAction(string actionKey, string caption)
+        {
+            try
+            {
+                switch (actionKey)
+                {
+                    case "FormClipboardHistoryViewer":
+                        ShowClipboardHistoryViewer();
+                        return true;
+                    case "CoverFlowForm":
+                        ShowCoverFlowForm();
+                        return true;
+                    case "CoverFlowForm_Hide":
+                        HideCoverFlowForm();
+                        return true;
+                }
+                AppTool.Log("InvokeShortcutAction: この版には無い機能です: " + actionKey);
+                using (var stat = new ConfirmStatusFrame())
+                {
+                    stat.DoFade("「" + caption + "」は\nこの版では使用できません。", this);
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.Beep();
+                AppTool.Log("【エラー発生個所】InvokeShortcutAction - " + ex.Message);
+            }
+            return false;
         }
 
         private void FormMain_Load(object sender, EventArgs e)

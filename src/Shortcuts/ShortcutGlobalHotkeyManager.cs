@@ -5,8 +5,6 @@
         using System.Text;
         using System.Text.RegularExpressions;
         using System.Windows.Forms;
-        using QuarkQlip.LocalizationExtensions;
-        using QuarkQlip.Scripting;
         using static QuarkQlip.ClipboardHistoryManager;
 
 
