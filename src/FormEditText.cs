@@ -14,7 +14,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using System.Xml.Linq;
-using UIAutomationClient;
 using Application = System.Windows.Application;
 using Clipboard = System.Windows.Clipboard;
 using ClipboardFormat = System.Windows.Clipboard;

@@ -41,6 +41,9 @@ namespace QuarkQlip
         private ulong? _lastClipboardImageHash;
         private string _lastClipboardError;
 
+        // 編集用メモ（WPF を使う画面）
+        private Form _formEditText;
+
         // グローバルホットキー
         private ShortcutGlobalHotkeyManager _hotkeyManager;
 
@@ -79,6 +82,9 @@ namespace QuarkQlip
             {
                 switch (actionKey)
                 {
+                    case "FormEditText":
+                        ShowEditText();
+                        return true;
                     case "FormClipboardHistoryViewer":
                         ShowClipboardHistoryViewer();
                         return true;
@@ -180,6 +186,45 @@ namespace QuarkQlip
                 if (ex.Message != _lastClipboardError) AppTool.Log("【エラー発生個所】clipboardTimer_Tick - " + ex.Message);
                 _lastClipboardError = ex.Message;
             }
+        }
+
+        /// <summary>
+        /// [編集用メモ] ボタン
+        /// </summary>
+        private void btnEditTextBox_Click(object sender, EventArgs e)
+        {
+            ShowEditText();
+        }
+
+        /// <summary>
+        /// [メソッド] 編集用メモを表示（開けない時は記録して知らせる）
+        /// </summary>
+        public void ShowEditText()
+        {
+            try
+            {
+                if (_formEditText == null || _formEditText.IsDisposed)
+                {
+                    _formEditText = CreateFormEditText();
+                }
+                _formEditText.Show();
+                _formEditText.Activate();
+            }
+            catch (Exception ex)
+            {
+                Console.Beep();
+                AppTool.Log("【エラー発生個所】ShowEditText - " + ex.GetType().Name + " / " + ex.Message);
+                using (var stat = new ConfirmStatusFrame())
+                {
+                    stat.DoFade("編集用メモを開けませんでした。", this);
+                }
+            }
+        }
+
+        // WPF を使う画面の生成は別メソッドにして、WPF が無い環境での失敗を呼出元の try で受ける
+        private static Form CreateFormEditText()
+        {
+            return new FormEditText();
         }
 
         /// <summary>
