@@ -18,7 +18,7 @@ using TextBox = System.Windows.Forms.TextBox;
 
 namespace QuarkQlip
 {
-    public partial class FormEditText : System.Windows.Forms.Form
+    public partial class FormEditText : System.Windows.Forms.Form, ISearchTarget
     {
         // Scintilla へ直接送るメッセージ
         private const int SCI_SETCODEPAGE = 2037;
@@ -83,6 +83,9 @@ namespace QuarkQlip
             Controls.Add(elementHostEmoji);
             Controls.Add(sci);
             KeyPreview = true;
+
+            // アクティブになった編集画面を検索・置換の対象にする
+            Activated += (s, e) => SearchRouter.Target = this;
         }
 
         #region ボタン・フォームのイベント
@@ -396,8 +399,18 @@ namespace QuarkQlip
             labelDummyDrop.Size = size;
         }
 
+        /// <summary>
+        /// Ctrl+F で検索・置換ウィンドウを開く
+        /// </summary>
         private void FormEditText_KeyDown(object sender, System.Windows.Forms.KeyEventArgs e)
         {
+            if (e.Control && e.KeyCode == System.Windows.Forms.Keys.F)
+            {
+                SearchRouter.Target = this;
+                FormSearchTarget.Instance.Show();
+                FormSearchTarget.Instance.Activate();
+                e.Handled = true;
+            }
         }
 
         #endregion
