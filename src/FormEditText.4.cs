@@ -411,6 +411,16 @@ namespace QuarkQlip
             }
         }
 
+        /// <summary>
+        /// WPF の編集エリアのキーは KeyDown に来ないので、ここで Ctrl+F を受ける（処理済みなら KeyDown は来ない）
+        /// </summary>
+        protected override bool ProcessCmdKey(ref System.Windows.Forms.Message msg, System.Windows.Forms.Keys keyData)
+        {
+            var e = new System.Windows.Forms.KeyEventArgs(keyData);
+            FormEditText_KeyDown(this, e);
+            return e.Handled || base.ProcessCmdKey(ref msg, keyData);
+        }
+
         #endregion
 
         #region 補助

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using QuarkQlip.Shortcuts;
 
@@ -46,6 +47,9 @@ namespace QuarkQlip
 
         // グローバルホットキー
         private ShortcutGlobalHotkeyManager _hotkeyManager;
+
+        [DllImport("user32.dll")]
+        private static extern IntPtr GetForegroundWindow();
 
         public FormMain()
         {
@@ -207,6 +211,7 @@ namespace QuarkQlip
                 {
                     _formEditText = CreateFormEditText();
                 }
+                KeepCallerWindow();
                 _formEditText.Show();
                 _formEditText.Activate();
             }
@@ -225,6 +230,12 @@ namespace QuarkQlip
         private static Form CreateFormEditText()
         {
             return new FormEditText();
+        }
+
+        // 呼出元（前面のウィンドウ）を覚えておき、編集用メモの [呼出元に張り付く] で使う
+        private static void KeepCallerWindow()
+        {
+            FormEditText.Keep_hwndFore = GetForegroundWindow();
         }
 
         /// <summary>

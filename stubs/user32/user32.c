@@ -1,7 +1,10 @@
 /*
  * Stand-in for Windows' user32.dll under mono (built as libuser32.so beside QuarkQlip.exe).
- * Only the three functions that the program imports are here: there is no Windows message
- * system, so hotkey registrations are accepted and SendMessage answers 0.
+ * Only the functions that the launcher and the history cover flow call under mono are here:
+ * there is no Windows message system or desktop, so hotkey registrations are accepted,
+ * SendMessage answers 0 and GetForegroundWindow answers that no window is known (NULL).
+ * The other user32 imports (CaretHelper, FormEditText) are reached only from the text editor,
+ * which opens on Windows alone, so they are not here.
  */
 #include <stdint.h>
 
@@ -16,6 +19,11 @@ int UnregisterHotKey(void *hWnd, int id)
 }
 
 intptr_t SendMessage(void *hWnd, int msg, intptr_t wParam, intptr_t lParam)
+{
+    return 0;
+}
+
+void *GetForegroundWindow(void)
 {
     return 0;
 }
