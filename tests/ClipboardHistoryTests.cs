@@ -56,7 +56,7 @@ namespace QuarkQlip.Tests
             => TestUtil.Private<FlowLayoutPanel>(cf, "_flowPanel").Controls.OfType<CoverFlowCard>().ToArray();
 
         [Fact]
-        public void Recorder_SavesNewTextAndImagesButNotTheStartContentOrTheCoverFlowsOwnCopies()
+        public void Recorder_SavesNewTextButNotTheStartContentOrTheCoverFlowsOwnCopies()
         {
             Clipboard.SetText("before start");
             Tick();
@@ -101,13 +101,14 @@ namespace QuarkQlip.Tests
             var cards = Cards(cf);
             Assert.Equal(new[] { "beta", "alpha" }, cards.Select(c => c.TextOverlayLabel.Text));
             Tick();
+            var before = HistoryFiles();
 
             TestUtil.Invoke(cf, "SelectCard_NoMove", cards[1]);
             TestUtil.Invoke(cf, "CopySelectedCardToClipboard");
             Tick();
 
             Assert.Equal("alpha", Clipboard.GetText());
-            Assert.Equal(2, HistoryFiles().Length);
+            Assert.Equal(before, HistoryFiles());
         }
 
         [Fact]

@@ -22,7 +22,7 @@ namespace QuarkQlip.Tests
         }
 
         [Fact]
-        public void WriteAndRead_RoundTripsEveryValue()
+        public void WriteAndRead_RoundTripsTheSpeechCheckBoxesAndTheFontSize()
         {
             var g = GlobalObject_002.Instance;
             g.SerializeVar.chkAllFormDisabledSpeak = true;
