@@ -103,9 +103,10 @@ namespace QuarkQlip
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 using var br = new SolidBrush(_composeBadge.BackColor);
                 using var pen = new Pen(Color.White, 1f);
+                using var font = new Font("メイリオ", 9f, FontStyle.Bold);
                 g.FillEllipse(br, r);
                 g.DrawEllipse(pen, r);
-                TextRenderer.DrawText(g, _composeBadge.Text, new Font("メイリオ", 9f, FontStyle.Bold), r, Color.White,
+                TextRenderer.DrawText(g, _composeBadge.Text, font, r, Color.White,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             };
         }

@@ -31,6 +31,7 @@ namespace QuarkQlip
         private const int WM_KEYDOWN = 0x0100;
         private bool _pendingCenterAfterRestore = false;
         private bool _pendingCenterAfterRestoreVert = false;
+        private bool _pendingRestoreFallback = true;
         private System.Windows.Forms.Timer _deferredCenterTimer;
         private CoverFlowCard _selectedCard;
         private System.Windows.Forms.Timer _recenterTimer;
@@ -607,6 +608,7 @@ namespace QuarkQlip
                 {
                     var dup = group[i];
                     _entries.Remove(dup);
+                    FindCardByFilePath(dup.path)?.Dispose();
                     dup.image.Dispose();
                     TryDeleteFile(dup.path);
                     // グループからも削除
@@ -650,6 +652,7 @@ namespace QuarkQlip
                 e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                 using (var b = new SolidBrush(_composePill.BackColor))
                 using (var pen = new Pen(Color.White, 1))
+                using (var font = new Font("メイリオ", 9, FontStyle.Bold))
                 {
                     int rad = 12;
                     using (var gp = new System.Drawing.Drawing2D.GraphicsPath())
@@ -664,7 +667,7 @@ namespace QuarkQlip
 
                         TextRenderer.DrawText(
                             e.Graphics, _composePill.Text,
-                            new Font("メイリオ", 9, FontStyle.Bold),
+                            font,
                             r, Color.White,
                             TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                     }
@@ -1060,8 +1063,9 @@ namespace QuarkQlip
             int maxX = info.maxX;
             int maxY = info.maxY;
 
-            // カードの絶対位置
+            // カードの絶対位置（Bounds はスクロール分ずれたクライアント座標なので戻す）
             var r = card.Bounds;
+            r.Offset(info.x, info.y);
 
             // 中央に寄せるために欲しいスクロール量（クランプ）
             int desiredX = r.Left + r.Width / 2 - viewportW / 2;
@@ -1111,6 +1115,7 @@ namespace QuarkQlip
             _pendingRestoreKey = key;
             _pendingCenterAfterRestore = centerAfterRestore;
             _pendingCenterAfterRestoreVert = centerVertically;
+            _pendingRestoreFallback = fallbackFirstIfMissing;
 
             // 1) まずは即時試行
             TryApplyRestoreSelection(fallbackFirstIfMissing);
@@ -1249,6 +1254,7 @@ namespace QuarkQlip
             int bottom = y + vh;
 
             var r = card.Bounds;
+            r.Offset(x, y); // クライアント座標 → 絶対座標
 
             // 横方向：既に見えているなら動かさない／はみ出しているときだけ最小移動
             int dx = 0;
@@ -1294,6 +1300,7 @@ namespace QuarkQlip
             int right = x + vw;
 
             var r = card.Bounds;
+            r.Offset(x, 0); // クライアント座標 → 絶対座標
 
             // 可視矩形との交差幅（水平のみ）
             int visLeft = Math.Max(r.Left, left + margin);
@@ -1445,8 +1452,9 @@ namespace QuarkQlip
             int maxX = info.maxX;
             int maxY = info.maxY;
 
-            // カードの位置
+            // カードの位置（絶対座標）
             var r = card.Bounds;
+            r.Offset(info.x, info.y);
 
             // 横方向の理想値 = カードの中心がビューポート中央に来るオフセット
             int desiredX = r.Left + r.Width / 2 - vw / 2;
@@ -1491,6 +1499,7 @@ namespace QuarkQlip
             int maxX = info.maxX, maxY = info.maxY;
 
             var r = card.Bounds;
+            r.Offset(info.x, info.y); // クライアント座標 → 絶対座標
 
             int desiredX = r.Left + r.Width / 2 - vw / 2;
             desiredX = Math.Max(0, Math.Min(desiredX, maxX));
@@ -1522,7 +1531,7 @@ namespace QuarkQlip
         {
             if (_flowPanel == null || card == null || card.IsDisposed) return;
 
-            int needRight = card.Right + card.Margin.Right + _flowPanel.Padding.Right;
+            int needRight = card.Right - _flowPanel.AutoScrollPosition.X + card.Margin.Right + _flowPanel.Padding.Right;
             const int SAFE = 80; // 余白：縦スクロールバー有無の揺れ吸収（多少大きめ）
 
             // AutoScrollMinSize only grows here; it is never reduced. The extra 80 px is added on
@@ -1857,8 +1866,8 @@ namespace QuarkQlip
                         newHash = ImageFingerprint.ComputeAverageHash(bmp);
 
                     // Every older entry in this bucket is treated as the same image. Each one is
-                    // removed, its Image disposed and its file deleted before the new entry goes
-                    // in. Only the data lists change here; no card controls are touched.
+                    // removed with its card, its Image disposed and its file deleted before the new
+                    // entry goes in. No card is created for the new entry here.
                     if (!_hashLookup.TryGetValue(newHash, out var list))
                     {
                         list = new List<(Image, string, string, string)>();
@@ -1871,6 +1880,7 @@ namespace QuarkQlip
                         {
                             list.Remove(old);
                             _entries.Remove(old);
+                            FindCardByFilePath(old.filePath)?.Dispose();
                             old.image.Dispose();
                             TryDeleteFile(old.filePath);
                         }
@@ -2167,6 +2177,10 @@ namespace QuarkQlip
                                 try { e.image.Dispose(); } catch { }
                             }
                         }
+
+                        // 旧内容のハッシュ登録も外す（内容が違えば別のバケットに残るため）
+                        foreach (var bucket in _hashLookup.Values)
+                            bucket.RemoveAll(e => PathEqualsLoose(e.filePath, newEntry.filePath));
                     }
 
                     // 3) ハッシュ登録（新エントリを登録）→ 追加
@@ -2458,6 +2472,7 @@ namespace QuarkQlip
             _flowPanel.AutoScroll = false;  // ★ レイアウト完了まで Auto-Scroll 更新を止める
             try
             {
+                foreach (var old in _flowPanel.Controls.OfType<CoverFlowCard>().ToList()) old.Dispose();
                 _flowPanel.Controls.Clear();
 
                 if (_entries == null || _entries.Count == 0)
@@ -2668,10 +2683,13 @@ namespace QuarkQlip
         }
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
-            // Closing is cancelled and the form hidden, so Instance and its entries survive the
-            // user closing the window.
-            e.Cancel = true;
-            this.Hide();
+            // A user close is cancelled and the form hidden, so Instance and its entries survive
+            // it. Application exit and shutdown close the form.
+            if (e.CloseReason == CloseReason.UserClosing)
+            {
+                e.Cancel = true;
+                this.Hide();
+            }
         }
 
         private void CoverFlowForm_Load(object sender, EventArgs e)
@@ -2702,14 +2720,15 @@ namespace QuarkQlip
         }
 
         /// <summary>
-        /// Timer tick. While a restore key is still pending it returns without stopping the timer,
-        /// so it keeps firing every 10 ms. Once a selected card exists it applies the same
-        /// visibility rule as RequestRestoreSelectionByKey and stops.
+        /// Timer tick. A pending restore key is tried once more; if it is still pending the timer
+        /// stops and the key waits for the next request. Once a selected card exists it applies
+        /// the same visibility rule as RequestRestoreSelectionByKey and stops.
         /// </summary>
         void LL_Update(object s, EventArgs e)
         {
-            // すでに pending があるなら何もしない
-            if (!string.IsNullOrEmpty(_pendingRestoreKey)) return;
+            // pending があれば再試行し、それでも決まらなければ止める
+            if (!string.IsNullOrEmpty(_pendingRestoreKey)) TryApplyRestoreSelection(_pendingRestoreFallback);
+            if (!string.IsNullOrEmpty(_pendingRestoreKey)) { _deferredCenterTimer.Stop(); return; }
 
             // 選択カードが確定していれば再センタリング
             var sel = _flowPanel?.Controls.OfType<CoverFlowCard>().FirstOrDefault(c => c.IsSelected && !c.IsDisposed);

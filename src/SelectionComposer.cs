@@ -39,7 +39,7 @@ namespace QuarkQlip
         public void Begin(ComposeMode mode)
         {
             _mode = mode;
-            _buffer.Clear();
+            ClearBuffer();
             IsActive = true;
         }
 

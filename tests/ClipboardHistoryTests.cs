@@ -192,6 +192,111 @@ namespace QuarkQlip.Tests
         }
 
         [Fact]
+        public void CoverFlow_ScrolledPanelCentresTheNextCardAndKeepsAVisibleRestoredCard()
+        {
+            for (int i = 0; i < 12; i++) SaveText("card" + i);
+            var cf = OpenCoverFlow();
+            var panel = TestUtil.Private<FlowLayoutPanel>(cf, "_flowPanel");
+            TestUtil.Invoke(cf, "SelectCard_NoMove", Cards(cf)[0]);
+            for (int i = 1; i < 8; i++)
+            {
+                TestUtil.Invoke(cf, "SelectNext");
+                var sel = Cards(cf)[i];
+                Assert.True(sel.IsSelected);
+                // 先頭側はスクロール 0 で止まる。5 枚目からは中央に来る
+                if (sel.Left + sel.Width / 2 > panel.ClientSize.Width / 2)
+                    Assert.InRange(sel.Left + sel.Width / 2 - panel.ClientSize.Width / 2, -20, 20);
+            }
+
+            // 見えているカードの選択復元ではスクロールしない
+            var visible = Cards(cf)[5];
+            Assert.InRange(visible.Left, 8, panel.ClientSize.Width - visible.Width - 8);
+            var before = panel.AutoScrollPosition;
+            cf.RequestRestoreSelectionByKey(visible.PersistKey, true, true);
+            Assert.True(visible.IsSelected);
+            // mono の AutoScrollPosition はパディング（8px）分ずれて読めるので、その幅は許す
+            Assert.InRange(panel.AutoScrollPosition.X, before.X - 8, before.X + 8);
+        }
+
+        [Fact]
+        public void CoverFlow_RestoreRequestedBeforeTheCardsExistIsRetriedOnce()
+        {
+            var cf = OpenCoverFlow();
+            string path = SaveText("later");
+            cf.RequestRestoreSelectionByKey("fp|" + path, false, true);
+            cf.AddNewTextEntry("later", path);
+
+            Assert.True(TestUtil.PumpUntil(() => Cards(cf).Single().IsSelected, 2000));
+            Assert.False(TestUtil.Private<System.Windows.Forms.Timer>(cf, "_deferredCenterTimer").Enabled);
+        }
+
+        [Fact]
+        public void CoverFlow_HidesOnUserCloseButClosesOnApplicationExit()
+        {
+            SaveText("one");
+            var cf = OpenCoverFlow();
+            var user = new FormClosingEventArgs(CloseReason.UserClosing, false);
+            TestUtil.Invoke(cf, "OnFormClosing", user);
+            Assert.True(user.Cancel);
+            Assert.False(cf.Visible);
+
+            var exit = new FormClosingEventArgs(CloseReason.ApplicationExitCall, false);
+            TestUtil.Invoke(cf, "OnFormClosing", exit);
+            Assert.False(exit.Cancel);
+        }
+
+        [Fact]
+        public void CoverFlow_UpdateEntriesDisposesTheOldCards()
+        {
+            SaveText("one");
+            var cf = OpenCoverFlow();
+            var old = Cards(cf).Single();
+            cf.Hide();
+
+            FormMain.Instance.ShowCoverFlowForm();
+
+            Assert.True(old.IsDisposed);
+            Assert.Equal(new[] { "one" }, Cards(cf).Select(c => c.TextOverlayLabel.Text));
+        }
+
+        private static Bitmap HalfDark(bool leftDark)
+        {
+            var bmp = Picture(Color.White, 40, 40);
+            using (var g = Graphics.FromImage(bmp)) g.FillRectangle(Brushes.Black, leftDark ? 0 : 20, 0, 20, 40);
+            return bmp;
+        }
+
+        [Fact]
+        public void CoverFlow_ImageAddedOverASamePathWithNewContentIsNotLaterTakenAsADuplicate()
+        {
+            var cf = OpenCoverFlow();
+            string path, other;
+            using (var bmp = HalfDark(true)) path = ClipboardHistoryManager.SaveImageEntry(bmp);
+            Thread.Sleep(5);
+            using (var bmp = HalfDark(true)) other = ClipboardHistoryManager.SaveImageEntry(bmp);
+
+            cf.AddNewImageEntry(HalfDark(true), path);
+            cf.AddNewImageEntry(HalfDark(false), path);   // 同じパスに別の内容
+            cf.AddNewImageEntry(HalfDark(true), other);    // 旧い内容と同じ画像
+
+            Assert.True(File.Exists(path));
+            Assert.Equal(new[] { other, path }, Cards(cf).Select(c => c.FilePath));
+        }
+
+        [Fact]
+        public void CoverFlow_PrependedImageRemovesTheCardOfTheSameImage()
+        {
+            string old;
+            using (var bmp = HalfDark(true)) old = ClipboardHistoryManager.SaveImageEntry(bmp);
+            var cf = OpenCoverFlow();
+
+            cf.PrependEntry((HalfDark(true), "", "画像", old + ".new"));
+
+            Assert.False(File.Exists(old));
+            Assert.Empty(Cards(cf));
+        }
+
+        [Fact]
         public void CoverFlow_ReopeningRestoresTheLastSelectedCard()
         {
             SaveText("first");
