@@ -208,6 +208,7 @@ namespace QuarkQlip
             public static string Show(IWin32Window owner, string title, string initialName = "")
             {
                 using (Form form = new Form())
+                using (Font font = new Font("Meiryo", 16f))
                 {
                     form.Text = title;
                     form.FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -216,7 +217,7 @@ namespace QuarkQlip
                     form.MinimizeBox = false;
                     form.TopMost = true;
                     form.ClientSize = new Size(800, 240);
-                    form.Font = new Font("Meiryo", 16f);
+                    form.Font = font;
 
                     Label label = new Label();
                     label.Text = "ファイル名：";

@@ -200,7 +200,7 @@ namespace QuarkQlip
                 }
 
                 // 3) 必要時のみ・先頭数KBを“共有読込”で軽く計測
-                using (var fs = File.OpenRead(filePath))
+                using (var fs = OpenReadSharedWithRetry(filePath))
                 {
                     if (fs.Length == 0) return true; // 空ファイルはテキスト扱い
 

@@ -215,6 +215,7 @@ namespace QuarkQlip
         }
 
         private Form _speakOwner;
+        private Prompt _currentPrompt; // いま話している発話（取り消された前の発話の完了と区別する）
 
         /// <summary>
         /// 【OFF】音声ガイドスピード用
@@ -286,7 +287,7 @@ namespace QuarkQlip
                 // ends when it turns true again.
                 isPlaybackCompleted = false; // フラグをリセット
 
-                synthesizer.SpeakAsync(message);
+                _currentPrompt = synthesizer.SpeakAsync(message);
                 FormSpeakSetting.SetSpeechGuideText(message);
 
                 // 音声再生の完了を待機
@@ -296,22 +297,25 @@ namespace QuarkQlip
             }
             else
             {
-
+                if (_speakOwner != null) HideSpeakSmallWindow(_speakOwner);
                 return false;
             }
         }
 
         /// <summary>
-        /// The handler is attached after SpeakAsync and ends on the next SpeakCompleted of any
-        /// kind. Unlike WaitForPlaybackCompletion, this wait has no timeout.
+        /// The handler is attached after SpeakAsync and ends on the SpeakCompleted of the prompt
+        /// just spoken, finished or cancelled. Unlike WaitForPlaybackCompletion, this wait has no
+        /// timeout.
         /// </summary>
         private Task WaitForPlaybackCompletionAsync()
         {
             var tcs = new TaskCompletionSource<bool>();
+            var prompt = _currentPrompt;
 
             EventHandler<SpeakCompletedEventArgs> handler = null;
             handler = (sender, args) =>
             {
+                if (args.Prompt != prompt) return;
                 // イベントが発生したら、ハンドラを削除して待機を終了
                 synthesizer.SpeakCompleted -= handler;
                 tcs.SetResult(true);
@@ -380,7 +384,7 @@ namespace QuarkQlip
                 synthesizer.SelectVoiceByHints(gender, age, 0, new CultureInfo("ja-JP"));
 
                 isPlaybackCompleted = false;
-                synthesizer.SpeakAsync(message);
+                _currentPrompt = synthesizer.SpeakAsync(message);
                 FormSpeakSetting.SetSpeechGuideText(message);
                 // 音声再生の完了を待機
                 return WaitForPlaybackCompletion();
@@ -392,6 +396,8 @@ namespace QuarkQlip
         }
         private void Synthesizer_SpeakCompleted(object sender, SpeakCompletedEventArgs e)
         {
+            // 新しい発話に取り消された前の発話の完了は無視する
+            if (e.Prompt != _currentPrompt) return;
             isPlaybackCompleted = true;
             // Passing "" through SetSpeechGuideText moves the spoken text into
             // previousSpeechGuideText and empties the current one. After speaking "A", current
@@ -401,7 +407,8 @@ namespace QuarkQlip
         }
         /// <summary>
         /// The flag is checked every 100 ms for up to 10000 ms, about 100 checks. On timeout this
-        /// returns false, even though speech may still be running.
+        /// returns false, even though speech may still be running. Messages are pumped while
+        /// waiting, so a completion posted to this (UI) thread can arrive.
         /// </summary>
         private bool WaitForPlaybackCompletion()
         {
@@ -416,6 +423,7 @@ namespace QuarkQlip
                 if (isPlaybackCompleted)
                     return true;
 
+                Application.DoEvents();
                 Thread.Sleep(pollingInterval);
                 elapsedTime += pollingInterval;
             }

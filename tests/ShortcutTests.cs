@@ -112,6 +112,50 @@ namespace QuarkQlip.Tests
             Assert.False(ViewerVisible);
             SendHotkey(MOD_CONTROL, 0x73);          // Ctrl+F4
             Assert.True(ViewerVisible);
+
+            // + の前後に空白がある連続キーも登録される
+            ShortcutManager.ApplyShortcutOverrides(new Dictionary<string, string[]> { ["CoverFlowForm"] = new[] { "Ctrl + F2, F3" } }, false);
+            SendHotkey(MOD_CONTROL, 0x71);          // Ctrl+F2
+            SendHotkey(MOD_CONTROL, 0x72);          // Ctrl+F3
+            Assert.True(FormClipboardHistoryViewer.Instance._coverFlowForm.Visible);
+        }
+
+        [Fact]
+        public void Hotkeys_AreRegisteredAgainWhenTheWindowHandleIsRecreated()
+        {
+            using (var window = new Form())
+            {
+                Assert.NotEqual(IntPtr.Zero, window.Handle);
+                using (var manager = new ShortcutGlobalHotkeyManager(window))
+                {
+                    var ids = TestUtil.Private<System.Collections.IDictionary>(manager, "_idToCombo");
+                    Assert.NotEmpty(ids);
+
+                    TestUtil.Invoke(window, "RecreateHandle");
+
+                    Assert.NotEmpty(ids);
+                }
+            }
+        }
+
+        [Fact]
+        public void Reload_WaitsForAFileStillLockedByItsWriterInsteadOfDroppingTheOverrides()
+        {
+            ShortcutManager.ApplyShortcutOverrides(new Dictionary<string, string[]> { ["CoverFlowForm"] = new[] { "Ctrl+F2" } }, true);
+            Thread.Sleep(800);   // 保存で起きた再読み込みが終わるのを待つ
+            string path = Path.Combine(TestUtil.DataFolder, "AppShortcuts.json");
+
+            using (var writer = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None))
+            {
+                var json = System.Text.Encoding.UTF8.GetBytes("{\"CoverFlowForm\": [\"Ctrl+F3\"]}");
+                writer.Write(json, 0, json.Length);
+                writer.Flush();
+                typeof(ShortcutManager).GetMethod("DebouncedReload", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+                Thread.Sleep(300);
+                Assert.Equal(new[] { "Ctrl+F2" }, ShortcutManager.ShortcutTable["CoverFlowForm"]);
+            }
+
+            Assert.True(TestUtil.PumpUntil(() => ShortcutManager.ShortcutTable["CoverFlowForm"][0] == "Ctrl+F3", 2000));
         }
     }
 }

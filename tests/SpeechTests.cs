@@ -43,6 +43,22 @@ namespace QuarkQlip.Tests
         }
 
         [Fact]
+        public void SpeakMessageAsync_ANewMessageIsNotEndedByTheCancelledOne()
+        {
+            var form = FormSpeakSetting.Instance;
+
+            Task<bool> first = form.SpeakMessageAsync("一つ目の長いガイドです", true);
+            Task<bool> second = form.SpeakMessageAsync("二つ目", true);
+            Assert.True(TestUtil.PumpUntil(() => first.IsCompleted, 2000));
+
+            Assert.False(second.IsCompleted);
+            Assert.False(form.IsPlaybackCompleted);
+            Assert.Equal("二つ目", FormSpeakSetting.GetSpeechGuideText());
+            Assert.True(TestUtil.PumpUntil(() => second.IsCompleted));
+            Assert.True(form.IsPlaybackCompleted);
+        }
+
+        [Fact]
         public void SpeakSmallWindow_ShowsBesideItsOwnerAndHides()
         {
             var owner = FormMain.Instance;

@@ -79,18 +79,15 @@ namespace QuarkQlip.Shortcuts
             // Auto-unregister when handle destroyed
             _window.HandleDestroyed += (_, __) => UnregisterAll();
 
-            // Bind immediately if handle exists; otherwise bind after handle creation
+            // Bind immediately if handle exists, and again whenever the handle is (re)created
             if (_window.IsHandleCreated)
             {
                 RebindAll(ShortcutManager.ShortcutTable);
             }
-            else
+            _window.HandleCreated += (_, __) =>
             {
-                _window.HandleCreated += (_, __) =>
-                {
-                    RebindAll(ShortcutManager.ShortcutTable);
-                };
-            }
+                RebindAll(ShortcutManager.ShortcutTable);
+            };
 
             // ★ Recalc/rebind all shortcuts when the mapping changes
             ShortcutManager.ShortcutsChanged += OnShortcutsChanged;
@@ -132,6 +129,11 @@ namespace QuarkQlip.Shortcuts
         public void Dispose()
         {
             UnregisterAll();
+            if (_pendingTimer != null)
+            {
+                _pendingTimer.Tick -= OnPendingTick;
+                _pendingTimer.Dispose();
+            }
             // ShortcutsChanged is static. Unsubscribing stops it from keeping this instance alive
             // and from rebinding on a disposed window.
             ShortcutManager.ShortcutsChanged -= OnShortcutsChanged;
@@ -502,8 +504,9 @@ namespace QuarkQlip.Shortcuts
             // ★ Remove spaces around + and keep the token version
             var squeezed = string.Join("+", s.Split(new[] { '+' }, StringSplitOptions.RemoveEmptyEntries)
                                                  .Select(t => t.Trim()));
-            // For normal strings, return the squeezed form. Sequences preserve original
-            return (s.Contains(" F") || s.Contains(",") || s.Contains("→")) ? s : squeezed;
+            // Sequence separators (space, comma, arrow) survive the squeeze, e.g. "Ctrl + F1, F4"
+            // gives "Ctrl+F1, F4".
+            return squeezed;
         }
 
 

@@ -271,7 +271,7 @@ namespace QuarkQlip.Shortcuts
             File.WriteAllText(FilePath, json, Encoding.UTF8);
         }
 
-        public static Dictionary<string, string[]> LoadShortcutOverridesOrEmpty()
+        public static Dictionary<string, string[]> LoadShortcutOverridesOrEmpty(bool throwOnError = false)
         {
             try
             {
@@ -288,10 +288,10 @@ namespace QuarkQlip.Shortcuts
                         return new Dictionary<string, string[]>(map, StringComparer.OrdinalIgnoreCase);
                 }
             }
-            catch { }
+            catch when (!throwOnError) { }
 
             // A missing, unreadable or malformed file all end here as an empty map, so the
-            // defaults apply.
+            // defaults apply. With throwOnError an unreadable or malformed file throws instead.
             return new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
         }
 
@@ -361,12 +361,13 @@ namespace QuarkQlip.Shortcuts
                 // 軽いリトライ
                 for (int i = 0; i < 5; i++)
                 {
-                    // Up to 5 attempts, 100 ms apart. LoadShortcutOverridesOrEmpty catches its own
-                    // errors, so an exception from a ShortcutsChanged handler also lands in this
-                    // catch and handlers may run again.
+                    // Up to 5 attempts, 100 ms apart. A file still being written (locked or not yet
+                    // valid JSON) throws here and is read again; after 5 failures the current table
+                    // stays. An exception from a ShortcutsChanged handler also lands in this catch
+                    // and handlers may run again.
                     try
                     {
-                        var overrides = LoadShortcutOverridesOrEmpty();
+                        var overrides = LoadShortcutOverridesOrEmpty(true);
                         var table = new Dictionary<string, string[]>(DefaultShortcutTable, StringComparer.OrdinalIgnoreCase);
                         foreach (var kv in overrides)
                         {

@@ -1,6 +1,7 @@
 // Stand-in for Windows' System.Speech.Synthesis (the speech device), for builds and runs off
 // Windows. It speaks nothing: it writes what it would say, with the voice hints, to standard
-// output, and raises SpeakCompleted from a background thread once the speaking time has passed.
+// output, and raises SpeakCompleted for the spoken Prompt from a background thread once the
+// speaking time has passed (or at once, marked cancelled, for SpeakAsyncCancelAll).
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -26,18 +27,25 @@ namespace System.Speech.Synthesis
         Senior = 65
     }
 
+    public class Prompt
+    {
+    }
+
     public class SpeakCompletedEventArgs : AsyncCompletedEventArgs
     {
-        public SpeakCompletedEventArgs(Exception error, bool cancelled, object userState)
+        public SpeakCompletedEventArgs(Prompt prompt, Exception error, bool cancelled, object userState)
             : base(error, cancelled, userState)
         {
+            Prompt = prompt;
         }
+
+        public Prompt Prompt { get; }
     }
 
     public sealed class SpeechSynthesizer
     {
         private readonly object _lock = new object();
-        private readonly List<Timer> _pending = new List<Timer>();
+        private readonly Dictionary<Timer, Prompt> _pending = new Dictionary<Timer, Prompt>();
         private string _voice = "NotSet/NotSet";
 
         public int Volume { get; set; } = 100;
@@ -49,11 +57,12 @@ namespace System.Speech.Synthesis
             _voice = gender + "/" + age + "/" + voiceAlternate + "/" + culture?.Name;
         }
 
-        public void SpeakAsync(string textToSpeak)
+        public Prompt SpeakAsync(string textToSpeak)
         {
             Console.WriteLine("[System.Speech stand-in] voice=" + _voice + " volume=" + Volume + " text=" + textToSpeak);
             // 1 文字 60ms 程度を話す時間とみなす
             int duration = Math.Min(200 + 60 * (textToSpeak ?? "").Length, 5000);
+            var prompt = new Prompt();
             Timer timer = null;
             timer = new Timer(_ =>
             {
@@ -62,27 +71,28 @@ namespace System.Speech.Synthesis
                     if (!_pending.Remove(timer)) return;
                 }
                 timer.Dispose();
-                SpeakCompleted?.Invoke(this, new SpeakCompletedEventArgs(null, false, null));
+                SpeakCompleted?.Invoke(this, new SpeakCompletedEventArgs(prompt, null, false, null));
             });
             lock (_lock)
             {
-                _pending.Add(timer);
+                _pending.Add(timer, prompt);
             }
             timer.Change(duration, Timeout.Infinite);
+            return prompt;
         }
 
         public void SpeakAsyncCancelAll()
         {
-            List<Timer> cancelled;
+            List<KeyValuePair<Timer, Prompt>> cancelled;
             lock (_lock)
             {
-                cancelled = new List<Timer>(_pending);
+                cancelled = new List<KeyValuePair<Timer, Prompt>>(_pending);
                 _pending.Clear();
             }
-            foreach (var timer in cancelled)
+            foreach (var pending in cancelled)
             {
-                timer.Dispose();
-                ThreadPool.QueueUserWorkItem(_ => SpeakCompleted?.Invoke(this, new SpeakCompletedEventArgs(null, true, null)));
+                pending.Key.Dispose();
+                ThreadPool.QueueUserWorkItem(_ => SpeakCompleted?.Invoke(this, new SpeakCompletedEventArgs(pending.Value, null, true, null)));
             }
         }
     }
