@@ -292,6 +292,7 @@ namespace QuarkQlip
                             if (!(okL && okR))
                             {
                                 start = hit + 1;
+                                pass--; // 単語の途中の一致ではパスを消費しない
                                 continue;
                             }
                         }
@@ -631,8 +632,8 @@ namespace QuarkQlip
         private static string WpfBuildIndex(FlowDocument doc, out List<TextPointer> map)
         {
             // The returned string and map always have the same length, and map[i] points just
-            // before character i. Paragraph boundaries and other element edges, and elements
-            // without text, add no characters, so indexes count run text only.
+            // before character i. A paragraph boundary adds one '\n', mapped to the end of the
+            // earlier paragraph; other element edges and elements without text add no characters.
             var sb = new StringBuilder();
             map = new List<TextPointer>(1024);
 
@@ -646,7 +647,10 @@ namespace QuarkQlip
                 if (string.IsNullOrEmpty(s))
                 {
                     // テキストが無い要素（段落の開始/終了など）は次の挿入位置へ進む
-                    nav = nav.GetNextInsertionPosition(LogicalDirection.Forward);
+                    var next = nav.GetNextInsertionPosition(LogicalDirection.Forward);
+                    // 段落が変わる所は改行 1 文字で区切る（段落をまたぐ一致・単語境界の誤判定を防ぐ）
+                    if (next is not null && sb.Length > 0 && next.Paragraph != nav.Paragraph) { sb.Append('\n'); map.Add(nav); }
+                    nav = next;
                     continue;
                 }
 
@@ -693,9 +697,10 @@ namespace QuarkQlip
                 }
 
                 var s = map[hit];
-                // The end is taken as q.Length symbols after the start pointer, not from map. A
-                // match whose end cannot be reached is dropped from the results.
-                var e = s.GetPositionAtOffset(q.Length, LogicalDirection.Forward);
+                // The end is taken from map, just after the match's last character, so element
+                // tags between runs inside the match are stepped over. A match whose end cannot be
+                // reached is dropped from the results.
+                var e = map[hit + q.Length - 1].GetPositionAtOffset(1, LogicalDirection.Forward);
                 if (s != null && e != null)
                 {
                     results.Add(new WpfRange { S = s, E = e, StartIndex = hit, Length = q.Length });

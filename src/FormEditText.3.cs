@@ -390,10 +390,25 @@ namespace QuarkQlip
                 if (bufferedGraphics != null)
                     bufferedGraphics.Dispose();
 
-                bufferedGraphics = graphicsContext.Allocate(
-                    this.CreateGraphics(),
-                    this.DisplayRectangle
-                );
+                using (var target = this.CreateGraphics())
+                {
+                    bufferedGraphics = graphicsContext.Allocate(
+                        target,
+                        this.DisplayRectangle
+                    );
+                }
+            }
+
+            protected override void Dispose(bool disposing)
+            {
+                // 行ビットマップのキャッシュと描画バッファを解放
+                if (disposing)
+                {
+                    foreach (var cached in renderedCache.Values) cached.Bitmap.Dispose();
+                    renderedCache.Clear();
+                    bufferedGraphics?.Dispose();
+                }
+                base.Dispose(disposing);
             }
         
         protected override void OnPaint(PaintEventArgs e)
@@ -504,10 +519,15 @@ namespace QuarkQlip
             public void SetLines(List<(string, Font, Color)> sourceLines)
             {
                 lines = sourceLines;
+                // 前の内容の行ビットマップは使えないので捨てる
+                foreach (var cached in renderedCache.Values) cached.Bitmap.Dispose();
+                renderedCache.Clear();
                 vScrollBar.Minimum = 0;
-                // The scroll range is in pixels, not lines: total height minus the visible height,
-                // never below 0. For example, 200 lines at 15 px in a 500 px control gives 2500.
-                vScrollBar.Maximum = Math.Max(0, lines.Count * lineHeight - Height);
+                // The scroll range is in pixels, not lines: the last pixel of the content, never
+                // below 0. The bar reaches Maximum - LargeChange + 1, so with LargeChange as the
+                // visible height the last line can be shown. For example, 200 lines at 15 px in a
+                // 500 px control give 2999, reachable up to 2500.
+                vScrollBar.Maximum = Math.Max(0, lines.Count * lineHeight - 1);
                 vScrollBar.LargeChange = Height;
                 Invalidate();
             }

@@ -770,7 +770,9 @@ namespace QuarkQlip
                 {
                     this.Controls.Remove(inlineTextBox);
                 }
+                var inlineFont = inlineTextBox.Font; // 生成時に割り当てたフォントも解放する
                 inlineTextBox.Dispose();
+                inlineFont.Dispose();
             }
             catch (Exception ex)
             {

@@ -180,9 +180,9 @@ namespace QuarkQlip
         /// </summary>
         private void SaveHistoriesFromInputs()
         {
-            // Every open form loses TopMost here, not just this one. This form gets it back on the
-            // next poll tick, within 250 ms. The others are not restored here.
-            foreach (Form f in Application.OpenForms) f.TopMost = false;
+            // Only this form loses TopMost here; it gets it back on the next poll tick, within
+            // 250 ms. Other forms keep theirs.
+            TopMost = false;
 
             // History stores the trimmed text, but the searches below use the text as typed,
             // spaces included.
@@ -512,6 +512,7 @@ namespace QuarkQlip
 
         protected override void Dispose(bool disposing)
         {
+            if (disposing) _pollTimer.Dispose(); // 閉じた後は最前面・置換ボタンの確認を止める
             if (disposing && (components != null))
             {
                 components.Dispose();

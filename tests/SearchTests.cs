@@ -103,6 +103,10 @@ namespace QuarkQlip.Tests
             SearchRouter.Target = new RecordingTarget();
 
             Assert.True(TestUtil.PumpUntil(() => replaceAll.Enabled, 2000));
+
+            // 閉じた後は確認のタイマーも止まる
+            form.Dispose();
+            Assert.False(TestUtil.Private<Timer>(form, "_pollTimer").Enabled);
         }
 
         [Fact]
