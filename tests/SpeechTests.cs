@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Drawing;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -43,19 +44,19 @@ namespace QuarkQlip.Tests
         }
 
         [Fact]
-        public void SpeakMessageAsync_ANewMessageIsNotEndedByTheCancelledOne()
+        public void PauseDuringAGuideEndsItsWaitAndResumeSpeaksTheGuideAgain()
         {
             var form = FormSpeakSetting.Instance;
+            var guide = FormEnabledSpeak.Instance;
 
             Task<bool> first = form.SpeakMessageAsync("一つ目の長いガイドです", true);
-            Task<bool> second = form.SpeakMessageAsync("二つ目", true);
+            TestUtil.Invoke(guide, "btnStop_001_Click", null, EventArgs.Empty);
             Assert.True(TestUtil.PumpUntil(() => first.IsCompleted, 2000));
+            Assert.False(form.IsPlaybackCompleted);   // 一時停止の読み上げはまだ続いている
 
-            Assert.False(second.IsCompleted);
-            Assert.False(form.IsPlaybackCompleted);
-            Assert.Equal("二つ目", FormSpeakSetting.GetSpeechGuideText());
-            Assert.True(TestUtil.PumpUntil(() => second.IsCompleted));
-            Assert.True(form.IsPlaybackCompleted);
+            Assert.True(TestUtil.PumpUntil(() => form.IsPlaybackCompleted));
+            TestUtil.Invoke(guide, "btnResume_001_Click", null, EventArgs.Empty);
+            Assert.True(TestUtil.PumpUntil(() => _speechOut.ToString().Split('\n').Count(l => l.Contains("text=一つ目の長いガイドです")) == 2, 3000));
         }
 
         [Fact]
