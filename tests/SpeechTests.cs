@@ -23,6 +23,7 @@ namespace QuarkQlip.Tests
         {
             Console.SetOut(_stdout);
             FormEnabledSpeak.Instance.Dispose();
+            FormSpeakSetting.Instance.TemporarilyCancelPlayback();   // 話し途中の完了通知を次のテストへ持ち越さない
             FormSpeakSetting.Instance.Dispose();
             FormMain.Instance.Dispose();
             TestUtil.ResetData();
