@@ -1531,7 +1531,7 @@ namespace QuarkQlip
         {
             if (_flowPanel == null || card == null || card.IsDisposed) return;
 
-            int needRight = card.Right - _flowPanel.AutoScrollPosition.X + card.Margin.Right + _flowPanel.Padding.Right;
+            int needRight = card.Right + GetScrollX() + card.Margin.Right + _flowPanel.Padding.Right;
             const int SAFE = 80; // 余白：縦スクロールバー有無の揺れ吸収（多少大きめ）
 
             // AutoScrollMinSize only grows here; it is never reduced. The extra 80 px is added on

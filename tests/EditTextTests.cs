@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Drawing;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -18,16 +17,13 @@ namespace QuarkQlip.Tests
             return lines;
         }
 
-        private static T Call<T>(object target, string method, params object[] args)
-            => (T)target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
-
         private static Bitmap Draw(FormEditText.OptimizedVirtualizedRichTextBox box)
         {
             var bmp = new Bitmap(box.Width, box.Height);
             using (var g = Graphics.FromImage(bmp))
             {
                 g.Clear(Color.White);
-                Call<object>(box, "DrawVisibleLines", g);
+                TestUtil.Invoke(box, "DrawVisibleLines", g);
             }
             return bmp;
         }
@@ -41,7 +37,7 @@ namespace QuarkQlip.Tests
                 box.SetLines(Lines("line", 50));
                 var bar = TestUtil.Private<VScrollBar>(box, "vScrollBar");
                 bar.Value = bar.Maximum - bar.LargeChange + 1;   // スクロールバーで届く一番下
-                Assert.Equal(49, Call<int>(box, "GetLastVisibleLine"));
+                Assert.Equal(49, (int)TestUtil.Invoke(box, "GetLastVisibleLine"));
 
                 bar.Value = 0;
                 Draw(box).Dispose();

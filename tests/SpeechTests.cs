@@ -45,7 +45,7 @@ namespace QuarkQlip.Tests
         }
 
         [Fact]
-        public void PauseDuringAGuideEndsItsWaitAndResumeSpeaksTheGuideAgain()
+        public void PauseButton_EndsTheGuidesWaitAndResumeSpeaksTheGuideAgain()
         {
             var form = FormSpeakSetting.Instance;
             var guide = FormEnabledSpeak.Instance;

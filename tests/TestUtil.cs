@@ -15,7 +15,7 @@ namespace QuarkQlip.Tests
         public static T Private<T>(object target, string name)
             => (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(target);
 
-        public static void Invoke(object target, string method, params object[] args)
+        public static object Invoke(object target, string method, params object[] args)
             => target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).Invoke(target, args);
 
         public static bool PumpUntil(Func<bool> done, int timeoutMs = 10000)
