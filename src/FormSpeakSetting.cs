@@ -257,6 +257,7 @@ namespace QuarkQlip
             if (messageCount[message] <= MAX_COUNT || alwaysSpeakFlag)
             {
                 //音声再生中に音声再生が重なって(被って)しまうのを防ぐ
+                _currentPrompt = null; // 取り消す発話の完了を今の発話と取り違えない
                 synthesizer.SpeakAsyncCancelAll();
 
                 synthesizer.Volume = 100;
@@ -359,6 +360,7 @@ namespace QuarkQlip
             if (messageCount[message] <= MAX_COUNT || always_speak_flag)
             {
                 //音声再生中に音声再生が重なって(被ってしまう)防ぐ
+                _currentPrompt = null; // 取り消す発話の完了を今の発話と取り違えない
                 synthesizer.SpeakAsyncCancelAll();
 
                 synthesizer.Volume = 100;
