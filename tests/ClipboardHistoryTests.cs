@@ -46,6 +46,13 @@ namespace QuarkQlip.Tests
             return bmp;
         }
 
+        private static Bitmap HalfDark(bool leftDark)
+        {
+            var bmp = Picture(Color.White, 40, 40);
+            using (var g = Graphics.FromImage(bmp)) g.FillRectangle(Brushes.Black, leftDark ? 0 : 20, 0, 20, 40);
+            return bmp;
+        }
+
         private static CoverFlowForm OpenCoverFlow()
         {
             FormMain.Instance.ShowCoverFlowForm();
@@ -257,13 +264,6 @@ namespace QuarkQlip.Tests
 
             Assert.True(old.IsDisposed);
             Assert.Equal(new[] { "one" }, Cards(cf).Select(c => c.TextOverlayLabel.Text));
-        }
-
-        private static Bitmap HalfDark(bool leftDark)
-        {
-            var bmp = Picture(Color.White, 40, 40);
-            using (var g = Graphics.FromImage(bmp)) g.FillRectangle(Brushes.Black, leftDark ? 0 : 20, 0, 20, 40);
-            return bmp;
         }
 
         [Fact]
