@@ -226,19 +226,18 @@ namespace QuarkQlip
         }
 
         /// <summary>
-        /// Item1 is the image, Item2 the text, Item3 the title and Item4 the path. PersistKey was
-        /// fixed in the constructor, so rebinding changes the path but not the key. Image/text
-        /// visibility is not updated and no line prefix is added.
+        /// PersistKey was fixed in the constructor, so rebinding changes the path but not the key.
+        /// Image/text visibility is not updated and no line prefix is added.
         /// </summary>
-        public void BindData((Image, string, string, string) entry)
+        public void BindData((Image image, string text, string title, string filePath) entry)
         {
-            FilePath = entry.Item4;
+            FilePath = entry.filePath;
             if (TitleLabel != null)
-                TitleLabel.Text = entry.Item3 ?? string.Empty;
+                TitleLabel.Text = entry.title ?? string.Empty;
             if (ThumbnailPictureBox != null)
-                ThumbnailPictureBox.Image = entry.Item1;
+                ThumbnailPictureBox.Image = entry.image;
             if (TextOverlayLabel != null)
-                TextOverlayLabel.Text = entry.Item2 ?? string.Empty;
+                TextOverlayLabel.Text = entry.text ?? string.Empty;
         }
 
 

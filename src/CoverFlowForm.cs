@@ -177,7 +177,7 @@ namespace QuarkQlip
                 for (int i = 0; i < _entries.Count; i++)
                 {
                     var e = _entries[i];
-                    if (string.Equals(e.Item4, filePath, StringComparison.Ordinal))
+                    if (string.Equals(e.filePath, filePath, StringComparison.Ordinal))
                     {
                         entry = e;
                         return true;
@@ -289,11 +289,11 @@ namespace QuarkQlip
                     var e = _entries[i];
                     // Only the first matching entry is updated, and an exact ordinal match and a
                     // loose match count equally.
-                    if (string.Equals(e.Item4, filePath, StringComparison.Ordinal) ||
-                        PathEqualsLoose(e.Item4, filePath))
+                    if (string.Equals(e.filePath, filePath, StringComparison.Ordinal) ||
+                        PathEqualsLoose(e.filePath, filePath))
                     {
-                        // Item2（本文）だけ差し替え
-                        _entries[i] = (e.Item1, newText, e.Item3, e.Item4);
+                        // text（本文）だけ差し替え
+                        _entries[i] = (e.image, newText, e.title, e.filePath);
                         break;
                     }
                 }
@@ -2072,7 +2072,7 @@ namespace QuarkQlip
                 // renders in image mode.
                 if (entry.image == null) return;
 
-                // 元を尊重（Item2 は空に）
+                // 元を尊重（text は空に）
                 var newEntry = (
                     image: entry.image,
                     text: "",
