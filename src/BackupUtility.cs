@@ -88,7 +88,7 @@ namespace QuarkQlip
                             if (file.Length > src.Length)
                             {
                                 //コピーするファイルの作成
-                                string tagetFile = file.Substring(src.Length);
+                                string targetFile = file.Substring(src.Length);
 
                                 // Options are read for every file. Each exclusion below applies
                                 // only when its option is off.
@@ -97,13 +97,13 @@ namespace QuarkQlip
                                 // EditTextFile [ 入力テキスト ]  を除外　
                                 if (!opt.cbBackUp_EditTextBox_Flag)
                                 {
-                                    if (ContainsDirSegment(tagetFile, "EditTextFile") || ContainsDirSegment(tagetFile, "EditTextFile-AutoSave")) continue;
+                                    if (ContainsDirSegment(targetFile, "EditTextFile") || ContainsDirSegment(targetFile, "EditTextFile-AutoSave")) continue;
                                 }
 
                                 // ClipboardHistory [ 履歴ログファイル ]  を除外　
                                 if (!opt.cbBackUp_ClipboardHistory_Flag)
                                 {
-                                    if (ContainsDirSegment(tagetFile, "ClipboardHistory")) continue;
+                                    if (ContainsDirSegment(targetFile, "ClipboardHistory")) continue;
                                 }
 
 
@@ -113,18 +113,18 @@ namespace QuarkQlip
                                     // Unlike the folder tests, this is a plain case-sensitive
                                     // substring test on the whole relative path, so it also
                                     // matches file names containing LicenseCode.
-                                    if (tagetFile.Contains("LicenseCode")) continue;
+                                    if (targetFile.Contains("LicenseCode")) continue;
                                 }
 
                                 // Quark-Script フォルダを除外　
                                 if (!opt.cbBackUp_QuarkScript_BOT_DIC_Flag)
                                 {
-                                    if (ContainsDirSegment(tagetFile, "Quark-Script")) continue;
+                                    if (ContainsDirSegment(targetFile, "Quark-Script")) continue;
                                 }
 
 
                                 //拡張バックアッップ対象ファイルの作成
-                                string backupFile = System.IO.Path.Combine(dst, tagetFile);
+                                string backupFile = System.IO.Path.Combine(dst, targetFile);
 
                                 string destinationDirectory = System.IO.Path.GetDirectoryName(backupFile);
                                 if (!string.IsNullOrEmpty(destinationDirectory) && !Directory.Exists(destinationDirectory))

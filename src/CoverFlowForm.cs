@@ -1089,7 +1089,7 @@ namespace QuarkQlip
             // Created once and reused. Every request restarts the same timer instead of adding
             // another one.
             _deferredCenterTimer = new System.Windows.Forms.Timer { Interval = 10 }; // 10ms程度：Layout直後に一回だけ
-            _deferredCenterTimer.Tick += LL_Update;
+            _deferredCenterTimer.Tick += DeferredCenterTimer_Tick;
         }
 
 
@@ -1145,7 +1145,7 @@ namespace QuarkQlip
             // 3) 見付からなければ少し待ってからもう一度試行
             EnsureDeferredCenterTimer();
             // No selection yet, because the cards may not exist. Stop then Start restarts the 10
-            // ms wait, and LL_Update retries.
+            // ms wait, and DeferredCenterTimer_Tick retries.
             _deferredCenterTimer.Stop();
             _deferredCenterTimer.Start();
 
@@ -2724,7 +2724,7 @@ namespace QuarkQlip
         /// stops and the key waits for the next request. Once a selected card exists it applies
         /// the same visibility rule as RequestRestoreSelectionByKey and stops.
         /// </summary>
-        void LL_Update(object s, EventArgs e)
+        void DeferredCenterTimer_Tick(object s, EventArgs e)
         {
             // pending があれば再試行し、それでも決まらなければ止める
             if (!string.IsNullOrEmpty(_pendingRestoreKey)) TryApplyRestoreSelection(_pendingRestoreFallback);

@@ -24,8 +24,8 @@ namespace QuarkQlip
         private const int SCI_SETTECHNOLOGY = 2630;
         // 検索の強調に使うインジケータ番号（0～7 はレキサー用）
         private const int IND_HL = 8;
-        // 強調色のアルファ値にも使う
-        private const int VK_LSHIFT = 0xA0;
+        // 強調色のアルファ値
+        private const int HL_ALPHA = 0xA0;
 
         // 編集エリア：WPF（カラー絵文字）と Scintilla（高速テキスト編集）
         private ElementHost elementHostEmoji;

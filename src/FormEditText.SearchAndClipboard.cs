@@ -149,7 +149,7 @@ namespace QuarkQlip
                 full.ApplyPropertyValue(TextElement.BackgroundProperty, null);
 
                 var hl = new SolidColorBrush(
-                    System.Windows.Media.Color.FromArgb(VK_LSHIFT, 255, 255, 128));
+                    System.Windows.Media.Color.FromArgb(HL_ALPHA, 255, 255, 128));
 
                 var ranges = WpfFindAllRanges(doc, query, caseSensitive, wholeWord);
 
@@ -191,7 +191,7 @@ namespace QuarkQlip
                     }
 
                     richTextBox_For_Edit.Select(hit, query.Length);
-                    richTextBox_For_Edit.SelectionBackColor = System.Drawing.Color.FromArgb(VK_LSHIFT, 255, 255, 128);
+                    richTextBox_For_Edit.SelectionBackColor = System.Drawing.Color.FromArgb(HL_ALPHA, 255, 255, 128);
                     idx = hit + Math.Max(1, query.Length);
                 }
 

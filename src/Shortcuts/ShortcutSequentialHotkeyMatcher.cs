@@ -129,11 +129,11 @@ namespace QuarkQlip.Shortcuts
                     if (hasSingleAssignment)
                     {
                         // 今のキーも単独でコマンドがあるなら、（プレフィクス有無関係なく）今の命令を今発射
-                        if (TryResolveAction(BuildPattern(ctrl, shift, token, null), out var curResomPrefix))
+                        if (TryResolveAction(BuildPattern(ctrl, shift, token, null), out var currentAction))
                         {
-                            string curResomUi = BuildLabel(ctrl, shift, ui, null);
+                            string currentUi = BuildLabel(ctrl, shift, ui, null);
                             _pending = null;
-                            return fire(curResomPrefix, curResomUi);
+                            return fire(currentAction, currentUi);
                         }
                         // 安全側：発火できないなら丸ごと捨てる
                         _pending = null;
