@@ -254,7 +254,7 @@ namespace QuarkQlip
                      true);
             // This keeps docked children off the outer 6px, where the border (up to 6px wide) is
             // painted.
-            Padding = new Padding(6);
+            Padding = new Padding(BORDER_GUTTER);
 
             FilePath = filePath;
             PersistKey = BuildPersistKey(filePath, title, contentText);
