@@ -110,7 +110,7 @@ namespace QuarkQlip
             if (!ClientToScreen(focusHwnd, ref pt))
                 return Point.Empty;
 
-            return new Point(pt.X, pt.Y);
+            return pt;
         }
     }
 }

@@ -2302,7 +2302,7 @@ namespace QuarkQlip
                                 {
                                     var data = new DataObject();
                                     // ビットマップとして渡す
-                                    data.SetData(DataFormats.Bitmap, true, (System.Drawing.Bitmap)bmp.Clone());
+                                    data.SetData(DataFormats.Bitmap, true, bmp.Clone());
                                     // copy=true keeps the data on the clipboard after this process
                                     // exits. The clone goes into the DataObject, so disposing bmp
                                     // at the end of the using block doesn't affect it.

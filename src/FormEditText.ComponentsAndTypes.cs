@@ -539,7 +539,7 @@ namespace QuarkQlip
             }
 
         }
-        static nint keyHookID = IntPtr.Zero;
+        static IntPtr keyHookID = IntPtr.Zero;
         private delegate IntPtr LowLevelKeyboardProc(int nCode, IntPtr wParam, IntPtr lParam);
         /// <summary>
         /// The static field keeps this delegate reachable, because a delegate handed to native code
@@ -549,8 +549,8 @@ namespace QuarkQlip
 
 
 
-        public static nint Keep_hwndFore = IntPtr.Zero;
-        public static nint Keep_hWndChild = IntPtr.Zero;
+        public static IntPtr Keep_hwndFore = IntPtr.Zero;
+        public static IntPtr Keep_hWndChild = IntPtr.Zero;
         //==========================
         static readonly object _hookGate = new object();
         static readonly List<Block> _cache = new List<Block>();
@@ -629,10 +629,9 @@ namespace QuarkQlip
             var cmp = find.caseSensitive ? StringComparison.CurrentCulture : StringComparison.CurrentCultureIgnoreCase;
             if (!string.Equals(selected, find.query, cmp)) return false;
             if (!find.wholeWord) return true;
-            string flatText; List<TextPointer> pointers;
             // The flat index is rebuilt on every call, and only when whole-word matching is
             // requested.
-            flatText = WpfBuildIndex(state.doc, out pointers);
+            string flatText = WpfBuildIndex(state.doc, out List<TextPointer> pointers);
             var start = wpfRtb.Selection.Start;
             int index = -1;
             // This finds the first index at or after the selection start. If no index qualifies it

@@ -38,7 +38,7 @@ namespace QuarkQlip
             {
                 // Highlighting is queued at Background priority so that it runs after the WPF
                 // document has processed the edit. When there is no dispatcher, it runs at once.
-                var d = ((System.Windows.Threading.DispatcherObject)wpfRtb)?.Dispatcher;
+                var d = wpfRtb?.Dispatcher;
                 if (d != null)
                     d.BeginInvoke(new Action(() => HighlightAll(targetToHighlight, caseSensitive, wholeWord)),
                                   System.Windows.Threading.DispatcherPriority.Background);

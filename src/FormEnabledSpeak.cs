@@ -165,9 +165,7 @@ namespace QuarkQlip
             // turned on above.
             this.AutoScrollPosition = new Point(groupBox.Left, groupBox.Top);
 
-            bool chkSpeak = CheckAndSetSpeakFlag(FormMode);
-
-            return chkSpeak;
+            return CheckAndSetSpeakFlag(FormMode);
         }
 
 

@@ -483,7 +483,7 @@ namespace QuarkQlip.Shortcuts
             int n1 = int.Parse(m.Groups["n1"].Value);
             int n2 = int.Parse(m.Groups["n2"].Value);
 
-            mods = MOD_CONTROL | (uint)(shift ? MOD_SHIFT : 0);
+            mods = MOD_CONTROL | (shift ? MOD_SHIFT : 0);
             vk1 = (uint)(0x70 + (n1 - 1));
             vk2 = (uint)(0x70 + (n2 - 1));
             // e.g. Ctrl+Shift+F1 → F2 gives the label "Ctrl + Shift + F1 F2".
@@ -502,11 +502,10 @@ namespace QuarkQlip.Shortcuts
             s = s.Replace('\u3000', ' ').Replace('＋', '+').Trim();
 
             // ★ Remove spaces around + and keep the token version
-            var squeezed = string.Join("+", s.Split(new[] { '+' }, StringSplitOptions.RemoveEmptyEntries)
-                                                 .Select(t => t.Trim()));
             // Sequence separators (space, comma, arrow) survive the squeeze, e.g. "Ctrl + F1, F4"
             // gives "Ctrl+F1, F4".
-            return squeezed;
+            return string.Join("+", s.Split(new[] { '+' }, StringSplitOptions.RemoveEmptyEntries)
+                                     .Select(t => t.Trim()));
         }
 
 
