@@ -39,7 +39,6 @@ namespace QuarkQlip
                 // entry, and no count is shown.
                 try
                 {
-                    //### 拡張版（保険あり）
                     int n = 0;
                     if (string.IsNullOrWhiteSpace(sourceDir) || string.IsNullOrWhiteSpace(backupDir))
                     {

@@ -48,7 +48,7 @@ namespace QuarkQlip
             }
         }
 
-        // 追加: 参加順→ゲージ中央割当後の最終順序で使う
+        // 参加順→ゲージ中央割当後の最終順序で使う
         private int? _composeRank;
 
         /// <summary>

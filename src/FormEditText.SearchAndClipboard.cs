@@ -216,7 +216,7 @@ namespace QuarkQlip
                 int start = System.Math.Max(sci.SelectionStart, sci.SelectionEnd);
                 if (start > sci.TextLength) start = 0;
 
-                // 1周だけやる更新版
+                // 1周だけやる
                 for (int pass = 0; pass < 2; pass++)
                 {
                     // The second pass searches from 0 to the end, so the search wraps around once.
