@@ -126,13 +126,13 @@ namespace QuarkQlip
                     if (pos < 0) break;
 
                     int matchStart = sci.TargetStart;
-                    int start2 = sci.TargetEnd;
-                    int len = start2 - matchStart;
+                    int matchEnd = sci.TargetEnd;
+                    int len = matchEnd - matchStart;
 
                     if (len > 0) sci.IndicatorFillRange(matchStart, len);
                     // The next search starts at the end of this match, so highlighted matches do
                     // not overlap.
-                    start = start2;
+                    start = matchEnd;
                 }
                 return;
             }
